@@ -5,6 +5,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
+// The tests read the strings that the document keeps for the command line.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Hasr.Tests")]
+
 namespace Autodesk.AutoCAD.Runtime
 {
     public interface IExtensionApplication

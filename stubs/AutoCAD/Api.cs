@@ -134,7 +134,7 @@ namespace Autodesk.AutoCAD.Windows
     public enum PaletteSetStyles { ShowPropertiesMenu = 1, ShowAutoHideButton = 2, ShowCloseButton = 4 }
 
     [Flags]
-    public enum DockSides { None = 0, Left = 1, Right = 2 }
+    public enum DockSides { Left = 1, Right = 2 }
 
     public class PaletteSet : Window
     {

@@ -51,9 +51,11 @@ namespace Hasr.Tests
             run.Execute(new RibbonButton { CommandParameter = "HASRREPORT" });
             run.Execute(new RibbonButton());
             Assert.Equal("\x03\x03HASRREPORT ", Cad.Sent());
+            Document drawing = Application.DocumentManager.MdiActiveDocument;
             Application.DocumentManager.MdiActiveDocument = null;
             run.Execute(new RibbonButton { CommandParameter = "HASRREPORT" });
-            Host.Open("/drawings/button.dwg");
+            Application.DocumentManager.MdiActiveDocument = drawing;
+            Assert.Equal("", Cad.Sent());
         }
 
         static ResultBuffer Texts(params string[] texts)

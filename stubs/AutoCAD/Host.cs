@@ -75,9 +75,6 @@ namespace AutoCadStandIn
                     }
                     catch (System.IO.FileNotFoundException) { }
                 }
-            }
-            foreach (Type type in plugin.GetTypes())
-            {
                 if (typeof(IExtensionApplication).IsAssignableFrom(type) && !type.IsAbstract)
                     ((IExtensionApplication)Activator.CreateInstance(type)).Initialize();
             }

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.Windows;
-using WinApp = Autodesk.AutoCAD.Windows.Window;
 
 namespace Hasr
 {
@@ -25,7 +24,7 @@ namespace Hasr
         public static void Show()
         {
             Ensure();
-            ((WinApp)ps).Visible = true;
+            ps.Visible = true;
             string p = CheckPath();
             ctl.LoadFrom(p);
             seenPath = p;
@@ -75,13 +74,13 @@ namespace Hasr
                     // switching drawings; an older report just refreshes a panel that is already
                     // visible.
                     bool opening = w != DateTime.MinValue && (DateTime.Now - w).TotalSeconds < 30;
-                    if (opening) { Ensure(); ((WinApp)ps).Visible = true; ctl.LoadFrom(path); }
-                    else if (ps != null && ((WinApp)ps).Visible) ctl.LoadFrom(path);
+                    if (opening) { Ensure(); ps.Visible = true; ctl.LoadFrom(path); }
+                    else if (ps != null && ps.Visible) ctl.LoadFrom(path);
                 }
                 else if (w != seenTime)
                 {
                     seenTime = w;
-                    if (w != DateTime.MinValue) { Ensure(); ((WinApp)ps).Visible = true; ctl.LoadFrom(path); }
+                    if (w != DateTime.MinValue) { Ensure(); ps.Visible = true; ctl.LoadFrom(path); }
                 }
             }
             catch (Exception ex) { Plugin.Log("report watch failed: " + ex.Message); }
@@ -91,7 +90,7 @@ namespace Hasr
         public static string Describe()
         {
             if (ps == null) return "report panel not opened";
-            return "report panel " + (((Autodesk.AutoCAD.Windows.Window)ps).Visible ? "open" : "hidden")
+            return "report panel " + (ps.Visible ? "open" : "hidden")
                 + ", rows " + ctl.RowCount + ", fixed lines " + ctl.FixedCount
                 + ", suggestions " + ctl.SuggestionCount;
         }

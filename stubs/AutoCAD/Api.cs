@@ -120,25 +120,22 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
 namespace Autodesk.AutoCAD.Windows
 {
-    // A palette here is a plain WinForms window.
-    public class Window : Form
-    {
-        public Window()
-        {
-            // Closing only hides it, so the plug-in can show the same window again.
-            FormClosing += (s, e) => { e.Cancel = true; Hide(); };
-        }
-    }
-
     [Flags]
     public enum PaletteSetStyles { ShowPropertiesMenu = 1, ShowAutoHideButton = 2, ShowCloseButton = 4 }
 
     [Flags]
     public enum DockSides { Left = 1, Right = 2 }
 
-    public class PaletteSet : Window
+    // A palette here is a plain WinForms window.
+    public class PaletteSet : Form
     {
-        public PaletteSet(string name, Guid toolId) { Text = name; }
+        public PaletteSet(string name, Guid toolId)
+        {
+            Text = name;
+            // Closing only hides it, so the plug-in can show the same window again.
+            FormClosing += (s, e) => { e.Cancel = true; Hide(); };
+        }
+
         public PaletteSetStyles Style { get; set; }
         public DockSides DockEnabled { get; set; }
         // There is no docking here; the window keeps the side it was given.
